@@ -266,8 +266,9 @@ namespace RalmeDor
                 Log.Debug("开始关闭ZheWei通讯（正面）");
                 // Closing the socket makes any blocked ReceiveFrom or SendTo in the worker tasks
                 // throw. With isRun already false, those loops then end. Errors during close are
-                // ignored.
-                FrontAOI.Shutdown(SocketShutdown.Both);
+                // ignored, and a failing Shutdown (an unconnected UDP socket on Linux) still lets the
+                // socket be closed.
+                try { FrontAOI.Shutdown(SocketShutdown.Both); } catch (Exception) { }
                 FrontAOI.Close();
                 FrontAOI.Dispose();  //关闭前置通讯
                 Log.Debug("成功关闭ZheWei通讯（正面）");
