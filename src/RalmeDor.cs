@@ -70,8 +70,19 @@ namespace RalmeDor
                 isSign = true;
             }
             FrontAOI = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            FrontAOI.Bind(new IPEndPoint(IPAddress.Parse(LocalIpAddr), LocalPort));
-            frontPoint = new IPEndPoint(IPAddress.Parse(IpAddr), Port);
+            try
+            {
+                FrontAOI.Bind(new IPEndPoint(IPAddress.Parse(LocalIpAddr), LocalPort));
+                frontPoint = new IPEndPoint(IPAddress.Parse(IpAddr), Port);
+            }
+            catch (Exception)
+            {
+                // A failed open leaves nothing behind, so that it can be tried again.
+                FrontAOI.Close();
+                CoreManager.Instance.OnFrontProcessFinished -= OnFrontProcessFinished;
+                CoreManager.Instance.DisposeAsyncProcess();
+                throw;
+            }
             isRun = true;
             //写入心跳
             Thread writeHeartBeat = new Thread(frontSendMsg);
