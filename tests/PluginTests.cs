@@ -82,6 +82,8 @@ namespace RalmeDorTests
             {
                 Assert.True(WaitFor(() => front.Get(2000) == 1));
                 Assert.True(Wafer(front, 300, quality: 1, colour: 2));
+                // The handle is set after the finish word is sent: wait for the host's handler.
+                Assert.True(WaitFor(() => handleSet));
             }
             finally
             {
@@ -89,7 +91,6 @@ namespace RalmeDorTests
             }
             Assert.Equal(new[] { 1, 2, 300, 1 }, new[] { front.Get(2002), front.Get(2003), front.Get(2004), front.Get(2005) });
             Assert.Equal(new[] { 300 }, snapped);
-            Assert.True(handleSet);
         }
 
         [Fact]
