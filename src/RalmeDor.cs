@@ -155,13 +155,13 @@ namespace RalmeDor
                             // The optional camera delay happens before the station is told to take
                             // the picture. A value of zero or less skips it.
                             if (Config.Instance.DefaultFrontCameraDelay > 0) Delay.Instance.DelayMs(Config.Instance.DefaultFrontCameraDelay);
-                            byte[] tellTralIpcTakePic = { 0x80, 0x00, 0x02, 0x00, 0x01, 0x00, 0x00, 0x0d, 0x00, 0x00, 0x01, 0x01, 0x82, 0x07, 0xDB, 0x00, 0x00, 0x01 };   //告诉IPC拍照
-                            FrontAOI.SendTo(tellTralIpcTakePic, frontPoint);
-                            byte[] getResultbJyte = new byte[16];
+                            byte[] tellIpcTakePic = { 0x80, 0x00, 0x02, 0x00, 0x01, 0x00, 0x00, 0x0d, 0x00, 0x00, 0x01, 0x01, 0x82, 0x07, 0xDB, 0x00, 0x00, 0x01 };   //告诉IPC拍照
+                            FrontAOI.SendTo(tellIpcTakePic, frontPoint);
+                            byte[] recWaferIdBytes = new byte[16];
                             while (true)
                             {
-                                FrontAOI.ReceiveFrom(getResultbJyte, ref frontPoint);
-                                if (getResultbJyte[11] == 0x01)
+                                FrontAOI.ReceiveFrom(recWaferIdBytes, ref frontPoint);
+                                if (recWaferIdBytes[11] == 0x01)
                                 {
                                     break;
                                 }
@@ -169,7 +169,7 @@ namespace RalmeDor
                             // The wafer id is the big-endian pair at bytes 14 and 15 of the reply,
                             // for example 0x01 0x2C gives 300.
                             byte[] waferId = new byte[2];
-                            System.Array.Copy(getResultbJyte, 14, waferId, 0, 2);
+                            System.Array.Copy(recWaferIdBytes, 14, waferId, 0, 2);
                             // A wafer is handled only once while its id repeats, so a trigger that
                             // is reported again does not capture a second image. CloseComm resets
                             // lastID to 0, so an id of 0 is never handled until a different id has
