@@ -317,19 +317,19 @@ namespace RalmeDor
         private int WaferIdHexToInt(byte[] waferId, int waferIdNum)
         {
             int result = 0;
-            int iTemp = 1;
+            int weight = 1;
             for (int i = 0; i < waferIdNum; i++)
             {
                 // The weight for byte i is 256 raised to (count - 1 - i), so the bytes are read
                 // big-endian. For two bytes, the first is multiplied by 256 and the second by 1.
                 for (int j = 0; j < waferIdNum - 1 - i; j++)
                 {
-                    iTemp *= 256;
+                    weight *= 256;
                 }
                 // The byte is turned into decimal text and parsed back, which gives the same value
                 // as the byte itself.
-                result += Convert.ToInt32(waferId[i].ToString(), 10) * iTemp;
-                iTemp = 1;
+                result += Convert.ToInt32(waferId[i].ToString(), 10) * weight;
+                weight = 1;
             }
             Log.Debug($"WaferIdAssiicToInt!  waferId[] = {BitConverter.ToString(waferId)}  waferIdInt = {result}");
             return result;
