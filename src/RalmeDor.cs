@@ -32,7 +32,7 @@ namespace RalmeDor
         /// <summary>
         /// 正面UDP通讯套接字
         /// </summary>
-        private static System.Net.Sockets.Socket FrontAOI;
+        private static Socket FrontAOI;
         /// <summary>
         /// 远端地址
         /// </summary>
@@ -69,7 +69,7 @@ namespace RalmeDor
             {
                 isSign = true;
             }
-            FrontAOI = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            FrontAOI = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             try
             {
                 FrontAOI.Bind(new IPEndPoint(IPAddress.Parse(LocalIpAddr), LocalPort));
@@ -169,7 +169,7 @@ namespace RalmeDor
                             // The wafer id is the big-endian pair at bytes 14 and 15 of the reply,
                             // for example 0x01 0x2C gives 300.
                             byte[] waferId = new byte[2];
-                            System.Array.Copy(recWaferIdBytes, 14, waferId, 0, 2);
+                            Array.Copy(recWaferIdBytes, 14, waferId, 0, 2);
                             // A wafer is handled only once while its id repeats, so a trigger that
                             // is reported again does not capture a second image. CloseComm resets
                             // lastID to 0, so an id of 0 is never handled until a different id has
@@ -378,7 +378,7 @@ namespace RalmeDor
             public Delay()
             {
                 _timer = new System.Timers.Timer();
-                _timer.Interval = EasyAoi.Halcon.Config.Instance.DefaultFrontCameraDelay;
+                _timer.Interval = Config.Instance.DefaultFrontCameraDelay;
                 _timer.Elapsed += (o, e) =>
                 {
                     _timer.Stop();
